@@ -57,9 +57,8 @@ namespace CheckResultOnDdtFile
 				FileInfo	rep = new FileInfo(args[Arguments.REP_File]);
 				
 				// Files in this folder are refused because they may be read-only, and the file is
-				// saved back in place at the end. The comparison is an exact string match, so
-				// another case or a trailing separator is not caught.
-				if ( src.DirectoryName == @"C:\DDT2000data\ecus" ) {
+				// saved back in place at the end. Windows paths ignore case, and so does the comparison.
+				if ( String.Equals(src.DirectoryName, @"C:\DDT2000data\ecus", StringComparison.OrdinalIgnoreCase) ) {
 					state = StateValue.UnchangeableDdtFile;			//	本体フォルダのDDTは、読み取り専用の可能性がある
 				}
 				//	REP名にDDT名が含まれていなければ不一致と判定
