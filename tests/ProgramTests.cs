@@ -30,8 +30,8 @@ namespace CheckResultOnDdtFile.Tests
 		private static int Run(params string[] args)
 			=> (int)Assembly.Load("CheckResultOnDdtFile").EntryPoint.Invoke(null, new object[] { args });
 
-		private static XElement Checks(string ddt)
-			=> XDocument.Load(ddt).Root.Element(XName.Get("Target", Ns)).Element(XName.Get("Checks", Ns));
+		private static XElement Target(string ddt)
+			=> XDocument.Load(ddt).Root.Element(XName.Get("Target", Ns));
 
 		[Fact]
 		public void Writes_counts_per_checker_type_into_the_ddt_file()
@@ -44,7 +44,7 @@ namespace CheckResultOnDdtFile.Tests
 
 			Assert.Equal(0, Run(ddt, rep));
 
-			XElement target = XDocument.Load(ddt).Root.Element(XName.Get("Target", Ns));
+			XElement target = Target(ddt);
 			XElement checks = Assert.Single(target.Elements(XName.Get("Checks", Ns)));
 			Assert.Same(checks, target.Elements().First());
 			Assert.Equal("2.1", checks.Attribute("Version").Value);
@@ -60,19 +60,19 @@ namespace CheckResultOnDdtFile.Tests
 			string ddt = Write("ECU.xml", Ddt);
 
 			Assert.Equal(0, Run(ddt, Write("ECU.xml.report.xml", Rep)));
-			Assert.Equal("N/A", Checks(ddt).Attribute("Version").Value);
+			Assert.Equal("N/A", Target(ddt).Element(XName.Get("Checks", Ns)).Attribute("Version").Value);
 		}
 
 		//	args: "{d}" は DDT、"{r}" は REP のパス、"|" で区切る
 		[Theory]
-		[InlineData("{d}",         Ddt,       "ECU.xml.report.xml", Rep,        -1)]
-		[InlineData("http:{d}|{r}", Ddt,      "ECU.xml.report.xml", Rep,        -3)]
-		[InlineData("file:{d}|{r}", Ddt,      "ECU.xml.report.xml", Rep,        -3)]
-		[InlineData("{d}|{r}",     Ddt,       "Other.report.xml",   Rep,        -5)]
-		[InlineData("{d}|{r}",     "<xml/>",  "ECU.xml.report.xml", Rep,        -2)]
-		[InlineData("{d}|{r}",     "no xml",  "ECU.xml.report.xml", Rep,        -2)]
-		[InlineData("{d}|{r}",     Ddt,       "ECU.xml.report.xml", null,       -4)]
-		[InlineData("{d}|{r}",     Ddt,       "ECU.xml.report.xml", "<report/>", -4)]
+		[InlineData("{d}",          Ddt,      "ECU.xml.report.xml", Rep,         -1)]
+		[InlineData("http:{d}|{r}", Ddt,      "ECU.xml.report.xml", Rep,         -3)]
+		[InlineData("file:{d}|{r}", Ddt,      "ECU.xml.report.xml", Rep,         -3)]
+		[InlineData("{d}|{r}",      Ddt,      "Other.report.xml",   Rep,         -5)]
+		[InlineData("{d}|{r}",      "<xml/>", "ECU.xml.report.xml", Rep,         -2)]
+		[InlineData("{d}|{r}",      "no xml", "ECU.xml.report.xml", Rep,         -2)]
+		[InlineData("{d}|{r}",      Ddt,      "ECU.xml.report.xml", null,        -4)]
+		[InlineData("{d}|{r}",      Ddt,      "ECU.xml.report.xml", "<report/>", -4)]
 		public void Refusals_give_their_code_and_leave_the_ddt_file_unchanged(
 			string args, string ddtText, string repName, string repText, int code)
 		{
