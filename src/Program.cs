@@ -154,8 +154,8 @@ namespace CheckResultOnDdtFile
 						//
 						//	DDT2000
 						//
-						wC = repDoc.Descendants("warning").Where(x => x.Attribute("type").Value == @"DDT2000").Count();
-						eC = repDoc.Descendants("error").Where(x => x.Attribute("type").Value == @"DDT2000").Count();
+						wC = repDoc.Descendants("warning").Where(x => x.Attribute("type")?.Value == @"DDT2000").Count();
+						eC = repDoc.Descendants("error").Where(x => x.Attribute("type")?.Value == @"DDT2000").Count();
 						parent = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
 						parent.SetAttribute("Type",    "DDT2000");
 						parent.SetAttribute("Warning", wC.ToString());
@@ -164,8 +164,8 @@ namespace CheckResultOnDdtFile
 						//
 						//	CPDD
 						//
-						wC = repDoc.Descendants("warning").Where(x => x.Attribute("type").Value == @"CPDD").Count();
-						eC = repDoc.Descendants("error").Where(x => x.Attribute("type").Value == @"CPDD").Count();
+						wC = repDoc.Descendants("warning").Where(x => x.Attribute("type")?.Value == @"CPDD").Count();
+						eC = repDoc.Descendants("error").Where(x => x.Attribute("type")?.Value == @"CPDD").Count();
 						parent = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
 						parent.SetAttribute("Type",    "CPDD");
 						parent.SetAttribute("Warning", wC.ToString());
@@ -174,8 +174,8 @@ namespace CheckResultOnDdtFile
 						//
 						//	DAIMLER-ODX
 						//
-						wC = repDoc.Descendants(@"warning").Where(x => x.Attribute("type").Value == @"DAIMLER").Count();
-						eC = repDoc.Descendants(@"error").Where(x => x.Attribute("type").Value == @"DAIMLER").Count();
+						wC = repDoc.Descendants(@"warning").Where(x => x.Attribute("type")?.Value == @"DAIMLER").Count();
+						eC = repDoc.Descendants(@"error").Where(x => x.Attribute("type")?.Value == @"DAIMLER").Count();
 						parent = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
 						parent.SetAttribute("Type",    "DAIMLER-ODX");
 						parent.SetAttribute("Warning", wC.ToString());
@@ -184,8 +184,8 @@ namespace CheckResultOnDdtFile
 						//
 						//	ALLIANCE-ODX
 						//
-						wC = repDoc.Descendants(@"warning").Where(x => x.Attribute("type").Value == @"ALLIANCE").Count();
-						eC = repDoc.Descendants(@"error").Where(x => x.Attribute("type").Value == @"ALLIANCE").Count();
+						wC = repDoc.Descendants(@"warning").Where(x => x.Attribute("type")?.Value == @"ALLIANCE").Count();
+						eC = repDoc.Descendants(@"error").Where(x => x.Attribute("type")?.Value == @"ALLIANCE").Count();
 						parent = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
 						parent.SetAttribute("Type",    "ALLIANCE-ODX");
 						parent.SetAttribute("Warning", wC.ToString());
