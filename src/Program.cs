@@ -195,7 +195,12 @@ namespace CheckResultOnDdtFile
 						//	エレメント挿入
 						ddtDoc.SelectSingleNode(@"/xml/ddt:Target", nsmgr).PrependChild(elemSSG);
 						//	ファイル保存
-						ddtDoc.Save(src.FullName);
+						try {
+							ddtDoc.Save(src.FullName);
+						}
+						catch (Exception) {
+							state = StateValue.AbnormalProgramTermination;
+						}
 					}
 				}
 			}
