@@ -141,16 +141,16 @@ namespace CheckResultOnDdtFile
 
 						XmlElement	parent;
 
-						XmlElement	elemSSG  = ddtDoc.CreateElement("Checks", DDT_NameSpace);
+						XmlElement	elemChecks = ddtDoc.CreateElement("Checks", DDT_NameSpace);
 
 						if ( repDoc.Element("check").Element("CheckerVersion") != null ) {
-							elemSSG.SetAttribute("Version", repDoc.Element("check").Element("CheckerVersion").Value);
+							elemChecks.SetAttribute("Version", repDoc.Element("check").Element("CheckerVersion").Value);
 						}
 						else {
-							elemSSG.SetAttribute("Version", @"N/A");
+							elemChecks.SetAttribute("Version", @"N/A");
 						}
 						// The timestamp is local time in compact form, e.g. 20240131T142500.
-						elemSSG.SetAttribute("Date", DateTime.Now.ToString("yyyyMMddTHHmmss"));
+						elemChecks.SetAttribute("Date", DateTime.Now.ToString("yyyyMMddTHHmmss"));
 						//
 						//	DDT2000
 						//
@@ -160,7 +160,7 @@ namespace CheckResultOnDdtFile
 						parent.SetAttribute("Type",    "DDT2000");
 						parent.SetAttribute("Warning", wC.ToString());
 						parent.SetAttribute("Error",   eC.ToString());
-						elemSSG.AppendChild(parent);
+						elemChecks.AppendChild(parent);
 						//
 						//	CPDD
 						//
@@ -170,7 +170,7 @@ namespace CheckResultOnDdtFile
 						parent.SetAttribute("Type",    "CPDD");
 						parent.SetAttribute("Warning", wC.ToString());
 						parent.SetAttribute("Error",   eC.ToString());
-						elemSSG.AppendChild(parent);
+						elemChecks.AppendChild(parent);
 						//
 						//	DAIMLER-ODX
 						//
@@ -180,7 +180,7 @@ namespace CheckResultOnDdtFile
 						parent.SetAttribute("Type",    "DAIMLER-ODX");
 						parent.SetAttribute("Warning", wC.ToString());
 						parent.SetAttribute("Error",   eC.ToString());
-						elemSSG.AppendChild(parent);
+						elemChecks.AppendChild(parent);
 						//
 						//	ALLIANCE-ODX
 						//
@@ -190,10 +190,10 @@ namespace CheckResultOnDdtFile
 						parent.SetAttribute("Type",    "ALLIANCE-ODX");
 						parent.SetAttribute("Warning", wC.ToString());
 						parent.SetAttribute("Error",   eC.ToString());
-						elemSSG.AppendChild(parent);
+						elemChecks.AppendChild(parent);
 
 						//	エレメント挿入
-						ddtDoc.SelectSingleNode(@"/xml/ddt:Target", nsmgr).PrependChild(elemSSG);
+						ddtDoc.SelectSingleNode(@"/xml/ddt:Target", nsmgr).PrependChild(elemChecks);
 						//	ファイル保存
 						try {
 							ddtDoc.Save(src.FullName);
