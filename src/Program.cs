@@ -139,7 +139,7 @@ namespace CheckResultOnDdtFile
 					if ( state == StateValue.OK ) {
 						Int32		wC, eC;
 
-						XmlElement	parent;
+						XmlElement	elemCtrl;
 
 						XmlElement	elemChecks = ddtDoc.CreateElement("Checks", DDT_NameSpace);
 
@@ -156,41 +156,41 @@ namespace CheckResultOnDdtFile
 						//
 						wC = repDoc.Descendants("warning").Where(x => x.Attribute("type")?.Value == @"DDT2000").Count();
 						eC = repDoc.Descendants("error").Where(x => x.Attribute("type")?.Value == @"DDT2000").Count();
-						parent = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
-						parent.SetAttribute("Type",    "DDT2000");
-						parent.SetAttribute("Warning", wC.ToString());
-						parent.SetAttribute("Error",   eC.ToString());
-						elemChecks.AppendChild(parent);
+						elemCtrl = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
+						elemCtrl.SetAttribute("Type",    "DDT2000");
+						elemCtrl.SetAttribute("Warning", wC.ToString());
+						elemCtrl.SetAttribute("Error",   eC.ToString());
+						elemChecks.AppendChild(elemCtrl);
 						//
 						//	CPDD
 						//
 						wC = repDoc.Descendants("warning").Where(x => x.Attribute("type")?.Value == @"CPDD").Count();
 						eC = repDoc.Descendants("error").Where(x => x.Attribute("type")?.Value == @"CPDD").Count();
-						parent = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
-						parent.SetAttribute("Type",    "CPDD");
-						parent.SetAttribute("Warning", wC.ToString());
-						parent.SetAttribute("Error",   eC.ToString());
-						elemChecks.AppendChild(parent);
+						elemCtrl = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
+						elemCtrl.SetAttribute("Type",    "CPDD");
+						elemCtrl.SetAttribute("Warning", wC.ToString());
+						elemCtrl.SetAttribute("Error",   eC.ToString());
+						elemChecks.AppendChild(elemCtrl);
 						//
 						//	DAIMLER-ODX
 						//
 						wC = repDoc.Descendants(@"warning").Where(x => x.Attribute("type")?.Value == @"DAIMLER").Count();
 						eC = repDoc.Descendants(@"error").Where(x => x.Attribute("type")?.Value == @"DAIMLER").Count();
-						parent = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
-						parent.SetAttribute("Type",    "DAIMLER-ODX");
-						parent.SetAttribute("Warning", wC.ToString());
-						parent.SetAttribute("Error",   eC.ToString());
-						elemChecks.AppendChild(parent);
+						elemCtrl = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
+						elemCtrl.SetAttribute("Type",    "DAIMLER-ODX");
+						elemCtrl.SetAttribute("Warning", wC.ToString());
+						elemCtrl.SetAttribute("Error",   eC.ToString());
+						elemChecks.AppendChild(elemCtrl);
 						//
 						//	ALLIANCE-ODX
 						//
 						wC = repDoc.Descendants(@"warning").Where(x => x.Attribute("type")?.Value == @"ALLIANCE").Count();
 						eC = repDoc.Descendants(@"error").Where(x => x.Attribute("type")?.Value == @"ALLIANCE").Count();
-						parent = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
-						parent.SetAttribute("Type",    "ALLIANCE-ODX");
-						parent.SetAttribute("Warning", wC.ToString());
-						parent.SetAttribute("Error",   eC.ToString());
-						elemChecks.AppendChild(parent);
+						elemCtrl = ddtDoc.CreateElement("Ctrl", DDT_NameSpace);
+						elemCtrl.SetAttribute("Type",    "ALLIANCE-ODX");
+						elemCtrl.SetAttribute("Warning", wC.ToString());
+						elemCtrl.SetAttribute("Error",   eC.ToString());
+						elemChecks.AppendChild(elemCtrl);
 
 						//	エレメント挿入
 						ddtDoc.SelectSingleNode(@"/xml/ddt:Target", nsmgr).PrependChild(elemChecks);
